@@ -130,7 +130,7 @@ namespace ParcelDownload
                         string[] parts = args[3].Split(delimiter);
 		        try {
                             // A non-numeric coordinate throws FormatException. StartLocation then
-                            // stays null, simname stays empty, and the default start location
+                            // stays null, and the default start location
                             // below is used.
                             login1.StartLocation = NetworkManager.StartLocation(parts[0], int.Parse(parts[1]), int.Parse(parts[2]), int.Parse(parts[3]));
                             simname = parts[0];
@@ -138,9 +138,9 @@ namespace ParcelDownload
 			}
 		    }
 		    if (login1.StartLocation == null) {
-                        // This is the fallback start at 128,128,40 in the named sim, without
-                        // setting simname.
+                        // This is the fallback start at 128,128,40 in the named sim.
                         login1.StartLocation = NetworkManager.StartLocation(args[3], 128, 128, 40);
+                        simname = args[3];
 		    }
 		}
 	    }
@@ -163,8 +163,8 @@ namespace ParcelDownload
 	    }
 
 	    // Each watchdog tick is one second, so this limit counts timer ticks. For example,
-	    // retrycount 2 gives (60000+30)*2 = 120060 ticks before the forced exit.
-	    logout_timeout_max = (retryintv+30)* retrycount;
+	    // retrycount 2 gives (60+30)*2 = 180 ticks before the forced exit.
+	    logout_timeout_max = (retryintv/1000+30)* retrycount;
 
             Logger.Log("Using login URI " + login1.URI, Helpers.LogLevel.Info);
 
@@ -226,8 +226,8 @@ namespace ParcelDownload
                     retval = 1;
 		    return retval;
                 }
-		// simname is only set when args[3] was given as sim/x/y/z with whole numbers. Otherwise it
-		// stays empty, this match fails, and the result is 2.
+		// simname is the sim named in args[3]. When args[3] is a login URI it stays empty, this
+		// match fails, and the result is 2.
 		if (simname == client1.Network.CurrentSim.Name) {
 		    Console.WriteLine("Teleported [" + client1.Network.CurrentSim.Name + "]");
                     DateTime now = DateTime.Now;
