@@ -135,6 +135,7 @@ namespace ParcelDownload
                             login1.StartLocation = NetworkManager.StartLocation(parts[0], int.Parse(parts[1]), int.Parse(parts[2]), int.Parse(parts[3]));
                             simname = parts[0];
 			} catch (FormatException) {
+			} catch (IndexOutOfRangeException) {
 			}
 		    }
 		    if (login1.StartLocation == null) {
@@ -209,6 +210,9 @@ namespace ParcelDownload
 	    int retval = 0;
             Logger.Log("Login:...", Helpers.LogLevel.Info);
             try {
+                // A late Success or Failed from a try that timed out must not end this one's wait.
+                LoginSuccess = false;
+                LoginEvent.Reset();
                 client1.Network.BeginLogin(Params);
                 // This waits up to login_timeout seconds (30) for LoginHandler to signal Success
                 // or Failed. Other statuses do not end the wait.
@@ -286,11 +290,11 @@ namespace ParcelDownload
             AutoResetEvent autoEvent = (AutoResetEvent)stateInfo;
             if (ParcelDownload.logout_timeout_flg == 1) {
                 ParcelDownload.logout_timeout++;	    
-	        // Once the tick count passes logout_timeout_max, the process ends with exit code 0,
-	        // whatever the login state.
+	        // Once the tick count passes logout_timeout_max, the process ends with exit code 1, a
+	        // timed-out login.
 	        if (ParcelDownload.logout_timeout > ParcelDownload.logout_timeout_max) {
 		    ParcelDownload.stateTimer.Dispose();
-		    Environment.Exit(0);
+		    Environment.Exit(1);
 	        } 
 	    }
 	}
