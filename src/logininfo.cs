@@ -210,7 +210,8 @@ namespace ParcelDownload
 	    int retval = 0;
             Logger.Log("Login:...", Helpers.LogLevel.Info);
             try {
-                // A late Success or Failed from a try that timed out must not end this one's wait.
+                // The last try's outcome, or a late Success or Failed from a try that timed out, must
+                // not decide this one.
                 LoginSuccess = false;
                 LoginEvent.Reset();
                 client1.Network.BeginLogin(Params);
