@@ -288,7 +288,6 @@ namespace ParcelDownload
         // This method is called by the timer delegate.
         public void CheckStatus(Object stateInfo)
         {
-            AutoResetEvent autoEvent = (AutoResetEvent)stateInfo;
             if (ParcelDownload.logout_timeout_flg == 1) {
                 ParcelDownload.logout_timeout++;	    
 	        // Once the tick count passes logout_timeout_max, the process ends with exit code 1, a
