@@ -165,7 +165,7 @@ namespace ParcelDownload
 
 	    // Each watchdog tick is one second, so this limit counts timer ticks. For example,
 	    // retrycount 2 gives (60+30)*2 = 180 ticks before the forced exit.
-	    logout_timeout_max = (retryintv/1000+30)* retrycount;
+	    logout_timeout_max = (retryintv/1000+login_timeout)* retrycount;
 
             Logger.Log("Using login URI " + login1.URI, Helpers.LogLevel.Info);
 
